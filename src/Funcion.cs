@@ -1,14 +1,15 @@
-using Dalrazo.Bd.Llamadas.Msdaora;
-using Dalrazo.Bd.Llamadas.Msdaora.Descriptores;
 using Dalrazo.Bd.Llamadas.OleDb;
 using Dalrazo.Bd.Llamadas.OleDb.Descriptores;
+using Dalrazo.Bd.Llamadas.OracleClient;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Dalrazo.Bd.Llamadas
 {
@@ -62,9 +63,119 @@ namespace Dalrazo.Bd.Llamadas
 			public static readonly Config SinTraza = new Config(false);
 		}
 
+		/// <summary>
+		/// The element of an IEnumerable<IDataRecord> query: it wraps the open reader, so it is valid only
+		/// until the next row is read.
+		/// </summary>
+		public interface IProxyDataRecord
+		{
+			IDataRecord DataRecord { get; }
+		}
+
 		#endregion
 
-	
+		#region Registro de factorías
+
+		private const string conexionOleDb = "System.Data.OleDb.OleDbConnection";
+		private const string conexionOracle = "Oracle.ManagedDataAccess.Client.OracleConnection";
+
+		/// <summary>
+		/// How each .NET type that the delegates and the rows use travels to and from the database.
+		/// </summary>
+		private static readonly IDictionary<Type, IDescriptorTipo> tipos = new Dictionary<Type, IDescriptorTipo>
+		{
+			{ typeof(decimal?), new DescriptorOleDb(DbType.Decimal, "{0}", "ComoDecimal") },
+			{ typeof(string), new DescriptorOleDb(DbType.String, "'{0}'", "ComoTexto") },
+			{ typeof(DateTime?), new DescriptorOleDb(DbType.DateTime, "'{0}'", "ComoFecha") },
+			{ typeof(bool?), new DescriptorOleDb(DbType.Decimal, "{0}", "ComoBooleano") }
+		};
+
+		/// <summary>
+		/// The stored procedure factories, keyed by the full name of the connection's type.
+		/// </summary>
+		private static readonly Dictionary<string, Func<Type, Config, Delegate>> factorias = new Dictionary<string, Func<Type, Config, Delegate>>
+		{
+			{ conexionOleDb, FactoriaMetodosOleDb.CrearFactoria(tipos, conexionOleDb) },
+			{ conexionOracle, FactoriaMetodosOracleClient.CrearFactoria(tipos, conexionOracle) }
+		};
+
+		/// <summary>
+		/// The Sql factories, keyed by the full name of the connection's type.
+		/// </summary>
+		private static readonly Dictionary<string, Func<Delegate, Type, Config, Delegate>> factoriasSql = new Dictionary<string, Func<Delegate, Type, Config, Delegate>>
+		{
+			{ conexionOleDb, FactoriaMetodosOleDb.CrearFactoriaSql(tipos, conexionOleDb) },
+			{ conexionOracle, FactoriaMetodosOracleClient.CrearFactoriaSql(tipos, conexionOracle) }
+		};
+
+		/// <summary>
+		/// Each delegate is built once per connection type, delegate type and trace flag.
+		/// </summary>
+		private static readonly ConcurrentDictionary<ClaveCache, Delegate> cache = new ConcurrentDictionary<ClaveCache, Delegate>();
+
+		/// <summary>
+		/// A named placeholder "@name" of a Sql template; group 1 is the name.
+		/// </summary>
+		private static readonly Regex parametroNombradoSql = new Regex(@"@(\w+)");
+
+		/// <summary>
+		/// The Sql literal of a value of each type that a template may declare.
+		/// </summary>
+		private static readonly Dictionary<Type, Func<object, string>> escapaValorSql = new Dictionary<Type, Func<object, string>>
+		{
+			{ typeof(decimal?), EscapaValor<decimal>(p_valor => p_valor.ToString(CultureInfo.InvariantCulture)) },
+			{ typeof(string), EscapaValor<string>(p_valor => "'" + p_valor.Replace("'", "''") + "'") },
+			{ typeof(DateTime?), EscapaValor<DateTime>(p_valor => string.Format(CultureInfo.InvariantCulture, "TO_DATE('{0:yyyy-MM-dd HH:mm:ss}', 'YYYY-MM-DD HH24:MI:SS')", p_valor)) },
+			{ typeof(bool?), EscapaValor<bool>(p_valor => p_valor ? "1" : "0") }
+		};
+
+		#endregion
+
+		/// <summary>
+		/// Crea un delegado que ejecuta el procedimiento almacenado del nombre indicado por el atributo <see cref="NombreAttribute"/> del tipo delegado, o por el nombre del tipo si no lo tiene. El primer parámetro del delegado es la transacción.
+		/// </summary>
+		/// <typeparam name="TDelegado">Tipo delegado que describe el procedimiento.</typeparam>
+		/// <param name="p_conexion">Una conexión a la base de datos.</param>
+		/// <param name="p_config">Opciones de comportamiento asignadas al delegado.</param>
+		public static TDelegado Crear<TDelegado>(IDbConnection p_conexion, Config p_config = null)
+		{
+			if (p_conexion == null) throw new ArgumentNullException("p_conexion");
+
+			p_config = p_config ?? Config.Predeterminada;
+
+			var v_factoria = ObtenerFactoria(factorias, p_conexion);
+			return (TDelegado) (object) cache.GetOrAdd(CrearClave(p_conexion, typeof(TDelegado), p_config), p_clave => v_factoria(typeof(TDelegado), p_config));
+		}
+
+		/// <summary>
+		/// Builds, or takes from the cache, the delegate that runs a resolved Sql text.
+		/// </summary>
+		private static Delegate CrearSql<TResultado>(IDbConnection p_conexion, Delegate p_sql, Type p_tipoDelegado, Config p_config)
+		{
+			var v_factoria = ObtenerFactoria(factoriasSql, p_conexion);
+			return cache.GetOrAdd(CrearClave(p_conexion, p_tipoDelegado, p_config), p_clave => v_factoria(p_sql, p_tipoDelegado, p_config));
+		}
+
+		private static T ObtenerFactoria<T>(Dictionary<string, T> p_factorias, IDbConnection p_conexion)
+		{
+			T v_factoria;
+			if (!p_factorias.TryGetValue(p_conexion.GetType().FullName, out v_factoria)) throw new NotSupportedException(p_conexion.GetType().FullName);
+
+			return v_factoria;
+		}
+
+		private static ClaveCache CrearClave(IDbConnection p_conexion, Type p_tipoDelegado, Config p_config)
+		{
+			return new ClaveCache { TipoConexion = p_conexion.GetType().FullName, TipoDelegado = p_tipoDelegado, Traza = p_config.Traza };
+		}
+
+		/// <summary>
+		/// Null is written as NULL; any other value through the escaper of its type.
+		/// </summary>
+		private static Func<object, string> EscapaValor<T>(Func<T, string> p_escapa)
+		{
+			return p_valor => p_valor == null ? "NULL" : p_escapa((T) p_valor);
+		}
 
 		/// <summary>
 		/// Crea un generador de delegados a funciones a partir de una consulta Sql. Los argumenos de la sentencia Sql deberán estar prefijados por caracteres '@'. Existirá un argumento por cada uno de los argumentos del delegado.Ejemplo: DECLARE FUNCTION PruebaSql(pNumeroEntero Number, pNumeroReal BINARY_FLOAT, pTexto NVARCHAR2) RETURN Number IS v_numero NUMBER := pNumeroEntero * pNumeroReal; BEGIN return v_numero + TO_NUMBER(pTexto); END PruebaSql;  DECLARE v_resul CHAR(255) := :pResultado; BEGIN :pResultado := PruebaSql(@{0}, @{1}, @{2}); END;

@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 using Dalrazo.Bd.Llamadas.Expresiones;
+using Dalrazo.Bd.Llamadas.OracleClient;
 using Dalrazo.Bd.Llamadas.Sentencias;
 
 namespace Dalrazo.Bd.Llamadas.OleDb {

@@ -1,0 +1,9 @@
+namespace Dalrazo.Bd.Llamadas.Expresiones
+{
+    internal enum Direccion
+    {
+        Entrada,
+        Salida,
+        EntradaSalida
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Dalrazo.Bd.Llamadas.Utilidades
+{
+    [Flags]
+    public enum DireccionParam
+    {
+        In = 1,
+        Out = 2
+    }
+}
