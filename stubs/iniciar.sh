@@ -16,7 +16,12 @@ if ! command -v pg_ctlcluster >/dev/null || [ -z "$(ls /etc/postgresql 2>/dev/nu
     DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
 version=$(ls /etc/postgresql | sort -V | tail -n 1)
-pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
+if ! pg_isready -q; then
+    # The machine's image can keep the lock files of a server that no longer runs, naming a process id
+    # that another process holds now; pg_ctlcluster would then take the server for running.
+    pgrep -x postgres >/dev/null || rm -f "$(pg_lsclusters -h "$version" main | awk '{print $6}')/postmaster.pid" /var/run/postgresql/.s.PGSQL.*
+    pg_ctlcluster "$version" main start
+fi
 
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -v usuario="$usuario" -v clave="$clave" -v bd="$bd" <<'SQL'
 SELECT format('CREATE ROLE %I LOGIN', :'usuario') WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = :'usuario') \gexec
