@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Resources;
 using System.Runtime.Serialization;
@@ -39,12 +39,21 @@ namespace Dalrazo.Bd.Llamadas
 
         protected DalrazoException(SerializationInfo p_info, StreamingContext p_contexto) : base(p_info, p_contexto)
         {
+            Funcion = p_info.GetString("Funcion");
+            Recurso = p_info.GetString("Recurso");
         }
 
         #endregion
         #region Métodos de Instancia
 
-        private static readonly Dictionary<string, ResourceManager> recursos = new Dictionary<string, ResourceManager>();
+        public override void GetObjectData(SerializationInfo p_info, StreamingContext p_contexto)
+        {
+            base.GetObjectData(p_info, p_contexto);
+            p_info.AddValue("Funcion", Funcion);
+            p_info.AddValue("Recurso", Recurso);
+        }
+
+        private static readonly ConcurrentDictionary<string, ResourceManager> recursos = new ConcurrentDictionary<string, ResourceManager>();
 
         /// <summary>
         ///     Función interna para crear una excepción nativa a partir de un mensaje de error.
@@ -82,7 +91,7 @@ namespace Dalrazo.Bd.Llamadas
                 // The full resource name is the assembly name plus the resource name, for example
                 // "MyApp.Cs_pkg" for assembly MyApp and function "Cs_pkg.Borrar".
                 resourceManager = new ResourceManager(espacioNombres + "." + nombreRecurso, p_ensamblado);
-                recursos.Add(nombreRecurso, resourceManager);
+                recursos.TryAdd(nombreRecurso, resourceManager);
             }
             try
             {
@@ -97,7 +106,7 @@ namespace Dalrazo.Bd.Llamadas
             catch (MissingManifestResourceException)
             {
             }
-            var excepcion = new DalrazoException(mensaje, p_funcion);
+            var excepcion = new DalrazoException(mensaje, p_funcion) { Recurso = recurso };
 
             return excepcion;
         }

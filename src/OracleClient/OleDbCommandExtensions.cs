@@ -38,9 +38,9 @@ namespace Dalrazo.Bd.Llamadas.OracleClient
 					                                                                    newParameters.Add(dataParameter);
 				                                                                    }
 
-				                                                                    // Every "@" token becomes "?", even when no
-				                                                                    // parameter matches it.
-				                                                                    return "?";
+				                                                                    // A "@" token that no parameter matches, such as
+				                                                                    // one inside a literal, stays as it is.
+				                                                                    return parameter != null ? "?" : match.Value;
 			                                                                    });
 
 			// The originals must still be present while Replace runs, because the lookup above
