@@ -498,7 +498,7 @@ namespace Dalrazo.Bd.Llamadas.OracleClient
       // Every parameter after the transaction becomes a named database parameter. Its direction
       // comes from ref or out in the delegate signature.
       var v_parametros = p_parametros.Skip(1).Select(p_parametro => new {Parametro = Expresion.Parametro(p_parametro), ParametroBd = new Variable(typeof(IDataParameter)), Descriptor = ObtenerDescriptor(p_tipos, p_parametro.ParameterType)}).ToArray();
-      var v_parametrosDeSalida = v_parametros.Where(p_parametro => p_parametro.Parametro.DeSalida);
+      var v_parametrosDeSalida = v_parametros.Where(p_parametro => p_parametro.Parametro.DeSalida || p_parametro.Parametro.DeEntradaSalida);
       Variable v_resultado = null;
       IDescriptorTipo v_descriptorResultado = null;
       Variable v_parametroResultado = null;
