@@ -15,7 +15,7 @@ namespace Dalrazo.Bd.Llamadas
 {
 	public static partial class Funcion
 	{
-		#region #region Tipos anidados
+		#region Tipos anidados
 
 		/// <summary>
 		/// Holds the connection type name, the delegate type and the trace flag together. Two keys

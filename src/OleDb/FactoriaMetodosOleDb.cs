@@ -101,12 +101,12 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 			IDictionary<Type, IDescriptorTipo> p_tipos,
 			Modulo p_modulo, string p_nombreFuncion, Type p_tipoDelegado, ParameterInfo[] p_parametros, Type p_tipoResultado, Type p_tipoElemento, Funcion.Config p_config, Action<Type> p_callback
 		) {
-			Type v_tipoRetorno = typeof( IEnumerator<> ).MakeGenericType( p_tipoResultado.GetGenericArguments() );
-			Type v_tipoRetorno2 = typeof( IEnumerable<> ).MakeGenericType( p_tipoResultado.GetGenericArguments() );
+			Type v_interfazEnumerador = typeof( IEnumerator<> ).MakeGenericType( p_tipoResultado.GetGenericArguments() );
+			Type v_interfazEnumerable = typeof( IEnumerable<> ).MakeGenericType( p_tipoResultado.GetGenericArguments() );
 
 			Type[] v_tiposImplementados = new Type[] {
-				v_tipoRetorno, typeof( IEnumerator ),
-				v_tipoRetorno2, typeof( IEnumerable ),
+				v_interfazEnumerador, typeof( IEnumerator ),
+				v_interfazEnumerable, typeof( IEnumerable ),
 				typeof( IDisposable )
 			};
 
@@ -173,7 +173,7 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 					new Metodo(
 						"get_Current", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName | MethodAttributes.Virtual, v_tipoElemento, DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return( Expresion.Campo( p_this, v_current ) )
 					)
-						.Sobrecarga( v_tipoRetorno.GetProperty( "Current" ).GetGetMethod() )
+						.Sobrecarga( v_interfazEnumerador.GetProperty( "Current" ).GetGetMethod() )
 				)
 			);
 
@@ -190,9 +190,9 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 			// enumeration runs the procedure again with the same inputs and transaction.
 			v_enumerador.Insertar(
 				new Metodo( 
-					"GetEnumerator", MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.Virtual, v_tipoRetorno, DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return( Expresion.Instancia( v_constructor, v_campos.Select( p_campo => Expresion.Campo( p_this, p_campo ) ).ToArray() ) )
+					"GetEnumerator", MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.Virtual, v_interfazEnumerador, DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return( Expresion.Instancia( v_constructor, v_campos.Select( p_campo => Expresion.Campo( p_this, p_campo ) ).ToArray() ) )
 				)
-					.Sobrecarga( v_tipoRetorno2.GetMethod( "GetEnumerator" ) )
+					.Sobrecarga( v_interfazEnumerable.GetMethod( "GetEnumerator" ) )
 			);
 
 			// The reader is disposed before the command that produced it, and each field is set to
@@ -249,7 +249,7 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 				ParametroBd = new Variable( typeof( IDataParameter ) ),
 				Descriptor = ObtenerDescriptor( p_tipos, p_parametro.ParameterType )
 			} ).ToArray();
-			var v_propiedades_ = v_propiedades.Select( ( p_propiedad, p_indice ) => new {
+			var v_columnas = v_propiedades.Select( ( p_propiedad, p_indice ) => new {
 				Descriptor = ObtenerDescriptor( p_tipos, p_propiedad.PropertyType ),
 				Posicion = p_indice
 			} ).ToArray();
@@ -392,7 +392,7 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 								Expresion.Campo( p_this, p_current ),
 								Expresion.Instancia(
 									p_tipoElemento,
-									v_propiedades_.Select(
+									v_columnas.Select(
 										p_propiedad => Expresion.ComoValorNet( Expresion.Llamada( v_dataReader, "get_Item", typeof( IDataRecord ), Expresion.Entero( p_propiedad.Posicion ) ), p_propiedad.Descriptor )
 									).ToArray()
 								)
@@ -488,12 +488,12 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 		private static void CrearTipoEnumeradorSql(
 			IDictionary<Type, IDescriptorTipo> p_tipos, Modulo p_modulo, string p_nombreFuncion, Delegate p_sql, Type p_tipoDelegado, ParameterInfo[] p_parametros, Type p_tipoResultado, Type p_tipoElemento, Action<Type> p_callback
 		) {
-			Type v_tipoRetorno = typeof( IEnumerator<> ).MakeGenericType( p_tipoResultado.GetGenericArguments() );
-			Type v_tipoRetorno2 = typeof( IEnumerable<> ).MakeGenericType( p_tipoResultado.GetGenericArguments() );
+			Type v_interfazEnumerador = typeof( IEnumerator<> ).MakeGenericType( p_tipoResultado.GetGenericArguments() );
+			Type v_interfazEnumerable = typeof( IEnumerable<> ).MakeGenericType( p_tipoResultado.GetGenericArguments() );
 
 			Type[] v_tiposImplementados = new Type[] {
-				v_tipoRetorno, typeof( IEnumerator ),
-				v_tipoRetorno2, typeof( IEnumerable ),
+				v_interfazEnumerador, typeof( IEnumerator ),
+				v_interfazEnumerable, typeof( IEnumerable ),
 				typeof( IDisposable )
 			};
 
@@ -555,7 +555,7 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 					new Metodo(
 						"get_Current", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName | MethodAttributes.Virtual, v_tipoElemento, DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return( Expresion.Campo( p_this, v_current ) )
 					)
-						.Sobrecarga( v_tipoRetorno.GetProperty( "Current" ).GetGetMethod() )
+						.Sobrecarga( v_interfazEnumerador.GetProperty( "Current" ).GetGetMethod() )
 				)
 			);
 
@@ -568,9 +568,9 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 			);
 			v_enumerador.Insertar(
 				new Metodo( 
-					"GetEnumerator", MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.Virtual, v_tipoRetorno, DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return( Expresion.Instancia( v_constructor, v_campos.Select( p_campo => Expresion.Campo( p_this, p_campo ) ).ToArray() ) )
+					"GetEnumerator", MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.Virtual, v_interfazEnumerador, DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return( Expresion.Instancia( v_constructor, v_campos.Select( p_campo => Expresion.Campo( p_this, p_campo ) ).ToArray() ) )
 				)
-					.Sobrecarga( v_tipoRetorno2.GetMethod( "GetEnumerator" ) )
+					.Sobrecarga( v_interfazEnumerable.GetMethod( "GetEnumerator" ) )
 			);
 
 			v_enumerador.Insertar(
@@ -747,7 +747,7 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 								v_trazaFila,
 								p_tipoResultado != typeof( IEnumerable<Funcion.IProxyDataRecord> ),
 								() => {
-									var v_propiedades_ = v_propiedades.Select( ( p_propiedad, p_indice ) => new {
+									var v_columnas = v_propiedades.Select( ( p_propiedad, p_indice ) => new {
 										Descriptor = ObtenerDescriptor( p_tipos, p_propiedad.PropertyType ),
 										Posicion = p_indice
 									} ).ToArray();
@@ -755,7 +755,7 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 										Expresion.Campo( p_this, p_current ),
 										Expresion.Instancia(
 											p_tipoElemento,
-											v_propiedades_.Select(
+											v_columnas.Select(
 												p_propiedad => Expresion.ComoValorNet( Expresion.Llamada( v_dataReader, "get_Item", typeof( IDataRecord ), Expresion.Entero( p_propiedad.Posicion ) ), p_propiedad.Descriptor )
 											).ToArray()
 										)
