@@ -106,9 +106,7 @@ namespace Dalrazo.Bd.Llamadas
             catch (MissingManifestResourceException)
             {
             }
-            var excepcion = new DalrazoException(mensaje, p_funcion) { Recurso = recurso };
-
-            return excepcion;
+            return new DalrazoException(mensaje, p_funcion) { Recurso = recurso };
         }
 
         private static string ObtenerNombreRecurso(string p_funcion)

@@ -308,7 +308,7 @@ namespace Dalrazo.Bd.Llamadas
 		/// </summary>
 		private static string ResuelveParametros(string p_sql, ParameterInfo[] p_parametros, params object[] p_args)
 		{
-			string v_sql = parametroNombradoSql.Replace
+			return parametroNombradoSql.Replace
 				(p_sql,
 				 p_coincidencia =>
 				 {
@@ -331,8 +331,6 @@ namespace Dalrazo.Bd.Llamadas
 				 	// argument type used in a template must have an escaper registered.
 				 	throw new InvalidOperationException();
 				 });
-
-			return v_sql;
 		}
 	}
 }

@@ -20,9 +20,7 @@ namespace Dalrazo.Bd.Llamadas
 
         public T ObtenerAtributo<T>()
         {
-            object atributo = info.GetCustomAttributes(typeof(T), inherit: false).SingleOrDefault();
-
-            return (T)atributo;
+            return (T)info.GetCustomAttributes(typeof(T), inherit: false).SingleOrDefault();
         }
 
         public DynamicMethod Generar()
@@ -57,10 +55,7 @@ namespace Dalrazo.Bd.Llamadas
 
         public Delegate GenerarDelegado(Type p_tipo)
         {
-            var delegado = (MethodInfo)Generar();
-
-            Delegate del = delegado.CreateDelegate(p_tipo);
-            return del;
+            return Generar().CreateDelegate(p_tipo);
         }
     }
 }

@@ -15,8 +15,7 @@ using Dalrazo.Bd.Llamadas.Sentencias;
 namespace Dalrazo.Bd.Llamadas.OleDb {
 	internal static class FactoriaMetodosOleDb {
 		public static Func<Type, Funcion.Config, Delegate> CrearFactoria( IDictionary<Type, IDescriptorTipo> p_tipos, string p_tipoConexion ) {
-			Func<Type, Funcion.Config, Delegate> v_factoria = ( p_tipoDelegado, p_config ) => Crear( p_tipos, p_tipoDelegado, p_config, p_tipoConexion );
-			return v_factoria;
+			return ( p_tipoDelegado, p_config ) => Crear( p_tipos, p_tipoDelegado, p_config, p_tipoConexion );
 		}
 
 		private static Delegate Crear( IDictionary<Type, IDescriptorTipo> p_tipos, Type p_tipoDelegado, Funcion.Config p_config, string p_tipoConexion ) {
@@ -32,13 +31,11 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 			else {
 				v_metodoDinamico = CrearMetodoNonQuery( p_tipos, v_nombreFuncion, v_metodoDelegado, v_parametros, p_config );
 			}
-			Delegate v_delegado = v_metodoDinamico.GenerarDelegado( p_tipoDelegado );
-			return v_delegado;
+			return v_metodoDinamico.GenerarDelegado( p_tipoDelegado );
 		}
 
 		public static Func<Delegate, Type, Funcion.Config, Delegate> CrearFactoriaSql( IDictionary<Type, IDescriptorTipo> p_tipos, string p_tipoConexion ) {
-			Func<Delegate, Type, Funcion.Config, Delegate> v_factoria = ( p_sql, p_tipoDelegado, p_config ) => CrearSql( p_tipos, p_sql, p_tipoDelegado, p_config, p_tipoConexion );
-			return v_factoria;
+			return ( p_sql, p_tipoDelegado, p_config ) => CrearSql( p_tipos, p_sql, p_tipoDelegado, p_config, p_tipoConexion );
 		}
 
 		private static Delegate CrearSql( IDictionary<Type, IDescriptorTipo> p_tipos, Delegate p_sql, Type p_tipoDelegado, Funcion.Config p_config, string p_tipoConexion ) {
@@ -52,16 +49,14 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 			else {
 				throw new NotSupportedException();
 			}
-			Delegate v_delegado = v_metodoDinamico.GenerarDelegado( p_tipoDelegado );
-			return v_delegado;
+			return v_metodoDinamico.GenerarDelegado( p_tipoDelegado );
 		}
 
 		private static IDescriptorTipo ObtenerDescriptor( IDictionary<Type, IDescriptorTipo> p_tipos, Type p_tipo ) {
 			if(p_tipo.IsByRef) {
 				p_tipo = p_tipo.GetElementType();
 			}
-			IDescriptorTipo v_descriptor = p_tipos[p_tipo];
-			return v_descriptor;
+			return p_tipos[p_tipo];
 		}
 
 		private static MetodoDinamico CrearMetodoEnumerable( IDictionary<Type, IDescriptorTipo> p_tipos, string p_nombreFuncion, Type p_tipoDelegado, MethodInfo p_especificacionMetodo, Type p_tipoResultado, ParameterInfo[] p_parametros, Funcion.Config p_config ) {
@@ -82,7 +77,7 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 						// arguments; the delegate's first parameter is skipped because
 						// ParametroTransaccion stands in for it, so the delegate must declare the
 						// transaction first.
-						IParametro[] v_parametros = Enumerable.Empty<IParametro>().DefaultIfEmpty( v_parametroTransaccion ).Concat( p_especificacionMetodo.GetParameters().Skip( 1 ).Select( p_info => Expresion.Parametro( p_info ) ).Cast<IParametro>() ).ToArray();
+						IParametro[] v_parametros = new IParametro[] { v_parametroTransaccion }.Concat( p_especificacionMetodo.GetParameters().Skip( 1 ).Select( p_info => Expresion.Parametro( p_info ) ) ).ToArray();
 						v_metodoDinamico = new MetodoDinamico(
 							p_especificacionMetodo,
 							(This p_this) => Sentencia.Return( Expresion.Instancia( p_tipoEnumerador, v_parametros ) )
@@ -472,7 +467,7 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 						// Same layout as the stored procedure path: the transaction goes in slot 0
 						// and the remaining delegate parameters follow in declaration order,
 						// matching the fields captured by the enumerator constructor.
-						IParametro[] v_parametros = Enumerable.Empty<IParametro>().DefaultIfEmpty( v_parametroTransaccion ).Concat( p_especificacionMetodo.GetParameters().Skip( 1 ).Select( p_info => Expresion.Parametro( p_info ) ).Cast<IParametro>() ).ToArray();
+						IParametro[] v_parametros = new IParametro[] { v_parametroTransaccion }.Concat( p_especificacionMetodo.GetParameters().Skip( 1 ).Select( p_info => Expresion.Parametro( p_info ) ) ).ToArray();
 						v_metodoDinamico = new MetodoDinamico(
 							p_especificacionMetodo,
 							(This p_this) => Sentencia.Return( Expresion.Instancia( p_tipoEnumerador, v_parametros ) )
@@ -982,8 +977,7 @@ namespace Dalrazo.Bd.Llamadas.OleDb {
 				);
 			};
 
-			MetodoDinamico v_metodoDinamico = new MetodoDinamico( p_metodo, v_cuerpo );
-			return v_metodoDinamico;
+			return new MetodoDinamico( p_metodo, v_cuerpo );
 		}
 
 		/// <summary>

@@ -37,9 +37,7 @@ namespace Dalrazo.Bd.Llamadas.OracleClient
       else
         v_metodoDinamico = CrearMetodoNonQuery(p_tipos, v_nombreFuncion, v_especificacionMetodo, v_parametros, p_config);
 
-      var v_delegado = v_metodoDinamico.GenerarDelegado(p_tipoDelegado);
-
-      return v_delegado;
+      return v_metodoDinamico.GenerarDelegado(p_tipoDelegado);
     }
 
     #region Métodos públicos
@@ -60,9 +58,7 @@ namespace Dalrazo.Bd.Llamadas.OracleClient
         v_metodoDinamico = CrearMetodoEnumerableSql(p_tipos,  p_tipoDelegado, v_especificacionMetodo, v_tipoResultado, v_parametros, p_config);
       else
         throw new NotSupportedException();
-      var v_delegado = v_metodoDinamico.GenerarDelegado(p_tipoDelegado);
-
-      return v_delegado;
+      return v_metodoDinamico.GenerarDelegado(p_tipoDelegado);
     }
 
     #endregion
@@ -76,9 +72,7 @@ namespace Dalrazo.Bd.Llamadas.OracleClient
 
       // A type with no descriptor throws KeyNotFoundException while the method is being built. Ref
       // and out parameters are looked up by their element type.
-      var v_descriptor = p_tipos[p_tipo];
-
-      return v_descriptor;
+      return p_tipos[p_tipo];
     }
 
     #region CrearMetodoEnumerable
@@ -98,7 +92,7 @@ namespace Dalrazo.Bd.Llamadas.OracleClient
             // The transaction comes from the call's first argument, and the rest of the delegate's
             // arguments go to the enumerator constructor in the same order, so the delegate
             // signature must begin with the transaction.
-            var v_parametrosDelegado = new IParametro[] { v_parametroTransaccion }.Concat(p_especificacionMetodo.GetParameters().Skip(1).Select(p_info => Expresion.Parametro(p_info))).Cast<IParametro>().ToArray();
+            var v_parametrosDelegado = new IParametro[] { v_parametroTransaccion }.Concat(p_especificacionMetodo.GetParameters().Skip(1).Select(p_info => Expresion.Parametro(p_info))).ToArray();
 
             v_metodoDinamico = new MetodoDinamico(p_especificacionMetodo,
               p_this => Sentencia.Return(Expresion.Instancia(p_tipoEnumerador, v_parametrosDelegado)));
@@ -320,7 +314,7 @@ namespace Dalrazo.Bd.Llamadas.OracleClient
           CrearTipoEnumeradorSql(p_tipos, v_modulo, v_nombreFuncion, p_tipoDelegado, p_parametros, p_tipoResultado, p_tipoElemento, p_config, p_tipoEnumerador =>
           {
             var v_parametroTransaccion = new ParametroTransaccion();
-            var v_parametrosDelegado = new IParametro[] {v_parametroTransaccion}.Concat(p_especificacionMetodo.GetParameters().Skip(1).Select(p_info => Expresion.Parametro(p_info))).Cast<IParametro>().ToArray();
+            var v_parametrosDelegado = new IParametro[] {v_parametroTransaccion}.Concat(p_especificacionMetodo.GetParameters().Skip(1).Select(p_info => Expresion.Parametro(p_info))).ToArray();
 
             v_metodoDinamico = new MetodoDinamico(p_especificacionMetodo,
               p_this => Sentencia.Return(Expresion.Instancia(p_tipoEnumerador, v_parametrosDelegado)));
@@ -518,7 +512,7 @@ namespace Dalrazo.Bd.Llamadas.OracleClient
       
       // The stopwatch starts before the command is created, so the elapsed time in the trace
       // includes command setup and reading output values as well as execution.
-      var v_metodoDinamico = new MetodoDinamico(p_metodo, p_this => Sentencia.Luego(Sentencia.LuegoSi(Sentencia.LuegoSi(
+      return new MetodoDinamico(p_metodo, p_this => Sentencia.Luego(Sentencia.LuegoSi(Sentencia.LuegoSi(
           Sentencia.Luego(Sentencia.Luego(Sentencia.Luego(Sentencia.Luego(Sentencia.Luego(Sentencia.Luego(Sentencia.Luego(
             Sentencia.LuegoSi(Sentencia.LuegoSi(Sentencia.Nop(),
               v_parametros.Any(),
@@ -571,8 +565,6 @@ namespace Dalrazo.Bd.Llamadas.OracleClient
             p_metodo.ReturnType.Equals(typeof(void)),
             () => Sentencia.Llamada("WriteLine", typeof(Trace), Expresion.Llamada("Format", typeof(string), Expresion.Texto($"<<< {p_nombreFuncion}()   // Tiempo transcurrido: {{0}}"), Expresion.ComoReferencia(Expresion.Propiedad(v_crono, "Elapsed", typeof(Stopwatch)))))),
             Sentencia.Return(v_resultado)));
-
-      return v_metodoDinamico;
     }
 
     /// <summary>
